@@ -79,8 +79,10 @@ namespace SolidScanService
             try
             {
                 // This throws once the client process has exited. That exception is the only
-                // signal the service uses to shut down.
-                Process.GetProcessById(clientPID);
+                // signal the service uses to shut down. Mono may instead hand back the exited
+                // process (it keeps the one looked up for the log folder), so that throws too.
+                if (Process.GetProcessById(clientPID).HasExited)
+                    throw new InvalidOperationException("The client process has exited.");
             }
             catch
             {
@@ -343,7 +345,7 @@ namespace SolidScanService
                         message.AppendLine("Id = " + scannerID);
                         message.AppendLine("Manufacturer=" + identity.Manufacturer);
                         message.AppendLine("ProtocolVersion=" + identity.ProtocolMajor + "." + identity.ProtocolMinor);
-                        message.AppendLine("ScannerProtocol=" + WIALib.ScannerProtocol.Twain.ToString());
+                        message.AppendLine("ScannerProtocol=" + SolidFramework.Imaging.ScannerProtocol.Twain.ToString());
                         if (Environment.Is64BitProcess)
                             message.AppendLine("Is64=true");
                         else
