@@ -10,7 +10,6 @@ using BelsaTra.Program.Properties;
 
 using SolidFramework;
 using SolidFramework.Converters;
-using SolidFramework.Converters.Options;
 using SolidFramework.Converters.Plumbing;
 using SolidFramework.Imaging;
 using SolidFramework.Model.Pdf.Pages;

@@ -8,7 +8,6 @@ namespace BelsaTra.Program
 
     using Microsoft.Win32;
 
-    using Syncfusion.UI.Tools;
     using Syncfusion.Windows.Forms.Tools;
 
     using BelsaTra.App;
@@ -18,13 +17,10 @@ namespace BelsaTra.Program
     using SolidFramework;
     using SolidFramework.Converters.Plumbing;
     using SolidFramework.Forms;
-    using SolidFramework.Forms.Thumbnails;
     using SolidFramework.Imaging;
     using SolidFramework.Imaging.Plumbing;
-    using SolidFramework.Localization.Plumbing;
     using SolidFramework.Model.Pdf.Pages;
     using SolidFramework.Pdf.Converters;
-    using SolidFramework.Pdf.Parser;
     using SolidFramework.Plumbing;
 
     using OptionSettings = BelsaTra.App.Options.OptionSettings;

@@ -4,14 +4,8 @@
   using System.Windows.Forms;
   using Microsoft.Win32;
   using BelsaTra.App;
-  using Solid;
-  using SolidFramework.Controls;
   using SolidFramework.Forms;
-  using SolidFramework.Plugins;
-  using SolidFramework.App.Restrictions;
   using Syncfusion.Windows.Forms.Tools;
-  using Syncfusion.Windows.Forms;
-  using SolidFramework.Plugins.Modules;
   
 
 
