@@ -90,6 +90,12 @@ namespace BelsaTra.App
             timer.Interval = 100;
             timer.Tick += (sender, e) =>
             {
+                if (timer != step)
+                {
+                    // A step of a macro that a later LaunchMacro replaced.
+                    timer.Stop();
+                    return;
+                }
                 object target = Find(name);
                 bool enabled = target is Control ? ((Control)target).Enabled : target != null && ((ToolStripItem)target).Enabled;
                 if (!enabled && (target != null || DateTime.Now < deadline))
