@@ -771,13 +771,13 @@
                                 case ".RTF":
                                 case ".TXT":
                                     {
-                                        isW = false;
+                                        isP = false;
                                         break;
                                     }
                                 case ".PPTX":
                                 case ".PPT":
                                     {
-                                        isP = false;
+                                        isW = false;
                                         break;
                                     }
                                 default:

@@ -112,11 +112,15 @@ namespace BelsaTra.Tests
                 Assert.Contains(pdf[0], seen[0]);
                 Assert.Contains("old one", PageTexts(pdf[0])[0]);
                 Assert.Contains("old two", PageTexts(pdf[1])[0]);
+                BelsaTra.App.Options.OptionsStorage.Current.CreatePromptforOptions = true;
+                string panel = null;
                 AnswerFileDialog(txt);
+                Ui.Answer<BelsaTra.App.Options.OptionsForm>(f => { panel = ((TabControl)Find(f, "TabPanels")).SelectedTab.Name; Press(f, "OK"); });
                 AnswerMessage("already exists", "Yes", seen);
                 AnswerMessage("already exists", "Yes", seen);
                 Click("ButtonCreatePDF");
                 Assert.True(Ui.PumpUntil(() => PageCount == 1 && !Ui.Unanswered));
+                Assert.Equal("TabWord", panel);
                 Assert.Contains("first new", PageTexts(pdf[0])[0]);
                 Assert.Contains("second new", PageTexts(pdf[1])[0]);
             });
@@ -244,7 +248,6 @@ namespace BelsaTra.Tests
                 Assert.Contains("banana words", text);
                 Assert.DoesNotContain("apple", text);
                 Assert.Contains(Clipboard(), n => n.StartsWith("CF_BITMAP"));
-                Viewer.Thumbnails.SelectedIndices.Clear();
                 Control area = Field<Control>(Viewer, "pageArea");
                 var press = typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 int x = area.Width / 2, y = area.Height / 2;

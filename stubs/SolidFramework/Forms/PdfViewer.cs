@@ -70,8 +70,12 @@ namespace SolidFramework.Forms
             thumbnails = new Thumbnails { Dock = DockStyle.Fill };
             thumbnails.SelectedIndexChanged += delegate
             {
+                // A page pick and a marked area exclude each other.
                 if (thumbnails.SelectedIndices.Count > 0)
+                {
                     CurrentPage = thumbnails.SelectedIndices[0];
+                    ClearSelections();
+                }
             };
             Panel side = new Panel { Dock = DockStyle.Left, Width = 180 };
             side.Controls.Add(thumbnails);
@@ -89,6 +93,8 @@ namespace SolidFramework.Forms
             };
 
             searchBox = new ToolStripTextBox { Name = "SearchText", Width = 200 };
+            // Mono's tool strip lays a text box out at the width it already has (none): keep the one asked for.
+            searchBox.TextBox.MinimumSize = new Size(searchBox.Width, 0);
             searchBox.KeyDown += (sender, e) =>
             {
                 if (e.KeyCode == Keys.Enter)
@@ -468,6 +474,8 @@ namespace SolidFramework.Forms
                 old.Close();
             currentItem = item;
             item.Selected = true;
+            if (Changed != null)
+                Changed(this, new ModelChangedEventArgs());
         }
 
         private void OpenActivatedFile()
@@ -574,7 +582,7 @@ namespace SolidFramework.Forms
             pageArea.Invalidate();
         }
 
-        /// <summary>A drag records one page selection in page points (replacing earlier ones); a click clears them.</summary>
+        /// <summary>A drag records one page selection in page points (replacing earlier ones and the page pick); a click clears them.</summary>
         private void PageArea_MouseUp(object sender, MouseEventArgs e)
         {
             if (!dragging || model == null)
@@ -587,6 +595,7 @@ namespace SolidFramework.Forms
                 float scale = sheet.Width / model.GetPageSize(currentPage).Width;
                 RectangleF area = new RectangleF((dragRectangle.X - sheet.X) / scale, (dragRectangle.Y - sheet.Y) / scale,
                     dragRectangle.Width / scale, dragRectangle.Height / scale);
+                thumbnails.SelectedIndices.Clear();
                 model.AddPageSelection(currentPage, area);
                 if (MarqueeSelected != null)
                     MarqueeSelected(this, new MarqueEventArgs(currentPage, area));

@@ -73,7 +73,8 @@ namespace SolidFramework.Pdf
             var standard = filters == null ? null : filters.Elements.GetDictionary("/StdCF");
             bool aes = version == 5 || (standard != null && standard.Elements.GetName("/CFM").StartsWith("/AES"));
             security.Algorithm = aes ? EncryptionAlgorithm.Aes128Bit : EncryptionAlgorithm.Rc128Bit;
-            security.Permissions = (AccessPermissions)(elements.GetInteger("/P") & (int)AccessPermissions.All);
+            // /P is a 32-bit value, written signed by some tools and unsigned by others.
+            security.Permissions = (AccessPermissions)((int)elements.GetUnsignedInteger("/P") & (int)AccessPermissions.All);
             if (ownerAccess)
             {
                 security.Mode = AuthenticationModeType.OwnerPasswordUserStandard;
