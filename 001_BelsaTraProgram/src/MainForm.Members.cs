@@ -271,7 +271,8 @@ namespace BelsaTra.Program
             {
                 same = files[i] == shownRecentFiles[i];
             }
-            MenuPanelRecentFiles.Enabled = files.Count > 0;
+            // In the thumbnails-only view a recent file would open in the hidden viewer.
+            MenuPanelRecentFiles.Enabled = files.Count > 0 && !ThumbnailsOnly;
             if (same)
             {
                 return;
@@ -477,6 +478,7 @@ namespace BelsaTra.Program
             {
                 model.Save(path, false);
             }
+            model.IsUntitled = false;
             OfferToMRU(path, false);
         }
 

@@ -206,7 +206,10 @@ namespace BelsaTra.Program
                     envelope = new PdfToPowerPointJobEnvelope();
                     break;
                 case ConverterType.PDFtoExcel:
-                    envelope = new PdfToExcelJobEnvelope();
+                    PdfToExcelJobEnvelope excel = new PdfToExcelJobEnvelope();
+                    excel.SingleSheet = settings.SingleSheet;
+                    excel.ConvertContent = settings.ConvertContent;
+                    envelope = excel;
                     break;
                 case ConverterType.PDFtoHTML:
                     PdfToHtmlJobEnvelope html = new PdfToHtmlJobEnvelope();

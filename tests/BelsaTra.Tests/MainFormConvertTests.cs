@@ -138,6 +138,8 @@ namespace BelsaTra.Tests
                 Assert.Contains("gamma", Zip(Out("doc.pptx")));
                 Convert("ButtonConvertToExcel", Out("doc.xlsx"));
                 Assert.Contains("alpha", Zip(Out("doc.xlsx")));
+                using (ZipArchive zip = ZipFile.OpenRead(Out("doc.xlsx")))
+                    Assert.NotNull(zip.GetEntry("xl/worksheets/sheet2.xml"));
                 Convert("ButtonConvertToHtml", Out("doc.html"));
                 Assert.Contains("<p>alpha beta</p>", File.ReadAllText(Out("doc.html")));
                 Convert("ButtonExtractData", Out("doc.csv"));

@@ -191,6 +191,10 @@ namespace BelsaTra.Tests
                 Click("MenuPanelButtonSave");
                 Idle();
                 Assert.Equal(new[] { "apple", "banana" }, PageTexts(Out("joined.pdf")));
+                Assert.StartsWith("joined.pdf", Form.Text);
+                Assert.False(((ToolStripMenuItem)Find(Form, "MenuPanelRecentFiles")).Enabled);
+                Click("MenuPanelButtonSave");
+                Idle();
 
                 Click("MenuPanelButtonClose");
                 Idle();

@@ -1,5 +1,5 @@
 // Stand-in for the SolidFramework SDK (not served): the conversion jobs to Excel and PowerPoint, written
-// as minimal Open XML packages (a row per text line; a slide per page holding its text).
+// as minimal Open XML packages (a row per text line, on one sheet or a sheet per page; a slide per page holding its text).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,22 +10,44 @@ using UglyToad.PdfPig.Content;
 
 namespace SolidFramework.Services
 {
-    /// <summary>The text lines as rows of one .xlsx sheet (cells split at wide gaps); NotFound when the pages hold no text.</summary>
+    /// <summary>
+    /// The text lines as rows of an .xlsx file (cells split at wide gaps): one sheet for all pages, or a sheet
+    /// per page. Without non-table content only lines of several cells are kept; NotFound when no row is left.
+    /// </summary>
     public class PdfToExcelJobEnvelope : JobEnvelope
     {
         private const string Main = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
 
+        public bool SingleSheet { get; set; }
+
+        /// <summary>Keep the lines that are no table row (a single cell).</summary>
+        public bool ConvertContent { get; set; } = true;
+
         private protected override JobStatus Execute()
         {
-            var rows = new StringBuilder();
+            var sheets = new List<StringBuilder>();
+            bool found = false;
             using (PdfDocument document = OpenSource())
             {
                 foreach (Page page in Pages(document))
                 {
+                    if (!SingleSheet || sheets.Count == 0)
+                    {
+                        sheets.Add(new StringBuilder());
+                    }
+
+                    StringBuilder rows = sheets[sheets.Count - 1];
                     foreach (Word[] line in Lines(page))
                     {
+                        List<string> cells = Cells(line);
+                        if (!ConvertContent && cells.Count < 2)
+                        {
+                            continue;
+                        }
+
+                        found = true;
                         rows.Append("<row>");
-                        foreach (string cell in Cells(line))
+                        foreach (string cell in cells)
                         {
                             rows.Append("<c t=\"inlineStr\"><is><t xml:space=\"preserve\">" + Xml(cell) + "</t></is></c>");
                         }
@@ -35,19 +57,33 @@ namespace SolidFramework.Services
                 }
             }
 
-            if (rows.Length == 0)
+            if (!found)
             {
                 return JobStatus.NotFound;
             }
 
             string ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
-            WritePackage(NewOutput(".xlsx"),
-                "[Content_Types].xml", ContentTypes("/xl/workbook.xml", Main + "sheet.main+xml", "/xl/worksheets/sheet1.xml", Main + "worksheet+xml"),
+            var types = new List<string> { "/xl/workbook.xml", Main + "sheet.main+xml" };
+            var parts = new List<string>();
+            var rels = new List<string>();
+            var names = new StringBuilder();
+            for (int i = 1; i <= sheets.Count; i++)
+            {
+                types.AddRange(new[] { "/xl/worksheets/sheet" + i + ".xml", Main + "worksheet+xml" });
+                rels.AddRange(new[] { "rId" + i, "worksheet", "worksheets/sheet" + i + ".xml" });
+                names.Append("<sheet name=\"Sheet" + i + "\" sheetId=\"" + i + "\" r:id=\"rId" + i + "\"/>");
+                parts.AddRange(new[] { "xl/worksheets/sheet" + i + ".xml", "<worksheet " + ns + "><sheetData>" + sheets[i - 1] + "</sheetData></worksheet>" });
+            }
+
+            parts.AddRange(new[]
+            {
+                "[Content_Types].xml", ContentTypes(types.ToArray()),
                 "_rels/.rels", Relationships("rId1", "officeDocument", "xl/workbook.xml"),
                 "xl/workbook.xml", "<workbook " + ns + " xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" +
-                    "<sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
-                "xl/_rels/workbook.xml.rels", Relationships("rId1", "worksheet", "worksheets/sheet1.xml"),
-                "xl/worksheets/sheet1.xml", "<worksheet " + ns + "><sheetData>" + rows + "</sheetData></worksheet>");
+                    "<sheets>" + names + "</sheets></workbook>",
+                "xl/_rels/workbook.xml.rels", Relationships(rels.ToArray())
+            });
+            WritePackage(NewOutput(".xlsx"), parts.ToArray());
             return JobStatus.Finished;
         }
 

@@ -127,6 +127,7 @@ namespace BelsaTra.App.Options
 
         /// <summary>Folders offered for created PDFs.</summary>
         [OptionPanel(OptionPanels.PDFCreate)]
+        [Editor("System.Windows.Forms.Design.StringCollectionEditor, System.Design, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", typeof(System.Drawing.Design.UITypeEditor))]
         public List<string> CreateTargetFolderList { get; set; } = new List<string>();
 
         /// <summary>Index in CreateTargetFolderList of the folder for created PDFs; -1: the source's folder.</summary>

@@ -64,8 +64,10 @@ namespace BelsaTra.App.Options
                 }
             }
             // Each grid gets its view when its tab comes up: then it shows the current values of
-            // settings that are on several tabs (and Mono's grid keeps the view's filter).
+            // settings that are on several tabs (and Mono's grid keeps the view's filter). Mono's grid
+            // also drops the view when a modal window disables the dialog, so it gets it back after.
             tabs.SelectedIndexChanged += (sender, e) => ShowPanel();
+            EnabledChanged += (sender, e) => BeginInvoke(new MethodInvoker(ShowPanel));
             ShowPanel();
 
             PictureBox picture = new PictureBox();
