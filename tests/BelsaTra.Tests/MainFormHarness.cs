@@ -333,11 +333,15 @@ namespace BelsaTra.Tests
                 Button accept = Field<Button>(dialog, "openSaveButton");
                 if (filterIndex > 0)
                     Field<ComboBox>(dialog, "fileTypeComboBox").SelectedIndex = filterIndex - 1;
+                // Mono's dialog makes image thumbnails on a thread that deadlocks with a change of
+                // folder while it waits for this thread: let it finish before each press.
+                Ui.Pump(300);
                 if (dialog is OpenFileDialog)
                 {
                     // Typing a folder and pressing Open enters it (the one remembered may be gone).
                     name.Text = Path.GetDirectoryName(paths[0]);
                     accept.PerformClick();
+                    Ui.Pump(300);
                 }
                 name.Text = paths.Length == 1 ? paths[0] : "\"" + string.Join("\" \"", paths) + "\"";
                 accept.PerformClick();
