@@ -119,6 +119,14 @@ namespace BelsaTra.Tests
                 client.WaitForExit();
                 Assert.True(service.Process.WaitForExit(25000), "the service still runs 25 s after its client ended");
             }
+
+            // Started with no arguments there is no client to watch or connect to: it keeps running.
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(Scanners).Assembly.Location), "SolidScanService.exe");
+            using (Process alone = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false }))
+            {
+                Assert.False(alone.WaitForExit(3000), "the service without a client ended");
+                alone.Kill();
+            }
         }
 
         [Fact]
@@ -136,10 +144,14 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S2_TwainDisabledStillRepliesEmpty()
+        public void S2_TwainDisabledStillReplies()
         {
             using (Service service = new Service(ThisPid, twain: false))
+            {
+                Assert.Equal("Scanning Ended" + NL + "Error=ScannerOffline" + NL,
+                    service.Ask("Acquire", "Device= 0", "Protocol=Twain", "PageSource=Flatbed", "PaperSize=A4", "FlipFeeder=False", "ImageType=Color", "DPI=100"));
                 Assert.Equal("", service.Ask("Get Scanners"));
+            }
         }
 
         [Fact]

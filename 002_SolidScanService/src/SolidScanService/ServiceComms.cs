@@ -33,6 +33,10 @@ namespace SolidScanService
         public void StartMessages()
         {
             client = new TcpClient();
+            // Without a client (port -1, the service started with no arguments) there is nothing to
+            // connect to, so no message ever arrives.
+            if (clientPort == -1)
+                return;
             client.Connect(IPAddress.Loopback, clientPort);
             writer = new BinaryWriter(client.GetStream());
             Thread receiver = new Thread(Receive);

@@ -36,8 +36,9 @@ namespace SolidScanService
                 this.Text += " x86";
 
             // setup the tracing object
-            string processName = Path.GetFileNameWithoutExtension(Process.GetProcessById(clientPID).ProcessName);
-            // Logs go under ApplicationData\BelsaTra\<client process name with spaces removed>.
+            string processName = Path.GetFileNameWithoutExtension((clientPID != -1 ? Process.GetProcessById(clientPID) : Process.GetCurrentProcess()).ProcessName);
+            // Logs go under ApplicationData\BelsaTra\<client process name with spaces removed>, or the
+            // service's own name when there is no client.
             string logPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             logPath = Path.Combine(logPath, "BelsaTra");
             logPath = Path.Combine(logPath, processName.Replace(" ", ""));
@@ -151,8 +152,8 @@ namespace SolidScanService
 
 
         /// <summary>
-        /// This ends every acquire that gets as far as the source. The reply is a "Scanning Ended"
-        /// line followed by "Error=&lt;result name&gt;".
+        /// This ends every acquire that gets as far as the source, or finds TWAIN disabled. The reply
+        /// is a "Scanning Ended" line followed by "Error=&lt;result name&gt;".
         /// </summary>
         private void EndingScan(SolidFramework.Imaging.ScanEventResult result)
         {
@@ -315,7 +316,10 @@ namespace SolidScanService
                     }
                 }
                 else
+                {
                     Tracing.Instance.WriteLine("Opening device: " + deviceMessage + " failed, Twain not initialized!");
+                    EndingScan(SolidFramework.Imaging.ScanEventResult.ScannerOffline);
+                }
             }
         }
 

@@ -439,6 +439,8 @@ namespace SolidFramework.Imaging
         /// </summary>
         public void SaveSelectedSettings()
         {
+            if (settings == null)
+                LoadSettings();
             settings.Save();
         }
 
