@@ -603,11 +603,10 @@
 
                         foreach (var path in paths)
                         {
+                            PagesModel model = null;
                             try
                             {
                                 bool cancel = false;
-
-                                PagesModel model;
 
                                 model = new PagesModel();
                                 model.OwnerForm = this;
@@ -731,6 +730,12 @@
                             }
                             catch (Exception)
                             {
+                                if (model != null)
+                                {
+                                    model.Close();
+                                    model.Dispose();
+                                }
+
                                 var mb = new SolidFramework.Forms.SolidMessageBox(this);
                                 mb.Content = "Unsupported file type " + path;
                                 mb.Text = pdfViewer1.PopupTitle;

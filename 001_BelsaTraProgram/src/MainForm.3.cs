@@ -353,7 +353,7 @@ namespace BelsaTra.Program
                     {
                         string errorMessage = string.Format(Resources.FailedToSaveAs,
                                                             Path.GetFileName(saveAsPath),
-                                                            OptionsStorage.Current.PdfAValidationMode.ToString()
+                                                            validationMode.ToString()
                                                             );
 
                         SolidFramework.Forms.SolidMessageBox.Show(this,
@@ -980,6 +980,7 @@ namespace BelsaTra.Program
                 break;
             }
 
+            File.Delete(tempFilePath);
             return result;
         }
 

@@ -114,6 +114,7 @@ namespace BelsaTra.Program
                 {
                     copySelectedAreas = ConverttoSelectedAreas(pdfViewer1.Model.PageSelections);
                     var newPage = new Dictionary<int, int>();
+                    var remapped = new HashSet<SelectedArea>();
                     var p = 0;
                     foreach (var selection in pdfViewer1.Model.PageSelections)
                     {
@@ -132,12 +133,14 @@ namespace BelsaTra.Program
                         }
 
                         // Selected areas use 1-based page numbers, so an area on original page 5
-                        // (index 4) becomes page 1 of the reduced temp file.
+                        // (index 4) becomes page 1 of the reduced temp file. Each area is moved once,
+                        // so that its new number is not taken for a later selection's page.
                         foreach (var area in copySelectedAreas)
                         {
-                            if (area.Page == selection.Page.CurrentIndex + 1)
+                            if (area.Page == selection.Page.CurrentIndex + 1 && !remapped.Contains(area))
                             {
                                 area.Page = newPage[selection.Page.CurrentIndex] + 1;
+                                remapped.Add(area);
                             }
                         }
                     }
@@ -517,6 +520,7 @@ namespace BelsaTra.Program
                                     uint cfDib = 2;
                                     SetClipboardData(cfDib, hBitMapClip);
                                     grfx.ReleaseHdc(loadedBitmapDC);
+                                    DeleteObject(hbitmap);
                                 }
                                 finally
                                 {
@@ -527,6 +531,7 @@ namespace BelsaTra.Program
                                 }
 
                                 scrgrfx.ReleaseHdc();
+                                DeleteDC(srcDC);
                             }
                             finally
                             {

@@ -161,3 +161,24 @@ int BitBlt(void *hdc, int x, int y, int width, int height, void *source, int x1,
     Object *dc = find(hdc, DC);
     return dc && dc->selected;
 }
+
+/* Frees an object that this library made with that kind; other handles are refused. */
+static int destroy(void *handle, int kind)
+{
+    Object **p, *o;
+    for (p = &objects; *p; p = &(*p)->next)
+    {
+        if (*p == handle && (*p)->kind == kind)
+        {
+            o = *p;
+            *p = o->next;
+            free(o);
+            return 1;
+        }
+    }
+    return 0;
+}
+
+int DeleteDC(void *hdc) { return destroy(hdc, DC); }
+
+int DeleteObject(void *object) { return destroy(object, BITMAP); }

@@ -100,21 +100,6 @@ namespace BelsaTra.Tests
         }
 
         /// <summary>Moves the mouse on the page area: a drag from top to bottom (fractions of the page height); equal: a click.</summary>
-        private void Drag(float top, float bottom)
-        {
-            MethodInfo sheet = typeof(PdfViewer).GetMethod("GetSheet", BindingFlags.Instance | BindingFlags.NonPublic);
-            RectangleF r = (RectangleF)sheet.Invoke(Viewer, null);
-            Mouse("PageArea_MouseDown", r.X + 2, r.Y + r.Height * top);
-            Mouse("PageArea_MouseMove", r.Right - 2, r.Y + r.Height * bottom);
-            Mouse("PageArea_MouseUp", r.Right - 2, r.Y + r.Height * bottom);
-        }
-
-        private void Mouse(string handler, float x, float y)
-        {
-            typeof(PdfViewer).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(Viewer, new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0) });
-        }
-
         private void Convert(string button, string output)
         {
             Click(button);

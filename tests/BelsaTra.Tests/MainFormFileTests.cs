@@ -274,6 +274,34 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
+        public void B9_AreasOnAScannedDocumentKeepTheirPages()
+        {
+            Ui.Run(delegate
+            {
+                Start(new[] { MakePdf("a.pdf", "apple words", "banana words") });
+                Assert.True(Ui.PumpUntil(() => PageCount == 2));
+                AnswerFileDialog(MakePng("c.png"));
+                Click("ButtonInsertImage");
+                Assert.True(Ui.PumpUntil(() => PageCount == 3 && !Ui.Unanswered), "image not inserted");
+                int scanned = Enumerable.Range(0, 3).Single(i => Viewer.Model[i].IsScanned);
+                int apple = Enumerable.Range(0, 3).Single(i => Viewer.Model.GetPageText(i).Contains("apple"));
+                int banana = Enumerable.Range(0, 3).Single(i => Viewer.Model.GetPageText(i).Contains("banana"));
+                Assert.True(apple == 0 && banana > apple);
+                // Whole-page areas, a higher page first: each area's text is copied from its own page.
+                // The stand-in viewer keeps one drawn area, so the others go straight into its model.
+                Viewer.Thumbnails.Items[banana].Selected = true;
+                Drag(0.01f, 0.99f);
+                foreach (int page in new[] { apple, scanned })
+                    Viewer.Model.AddPageSelection(page, new System.Drawing.RectangleF(System.Drawing.PointF.Empty, Viewer.Model.GetPageSize(page)));
+                Click("ToolStripButtonCopy");
+                Assert.True(Ui.PumpUntil(() => Clipboard().Contains("CF_UNICODETEXT")), "no text copied");
+                string text = File.ReadAllText(Path.Combine(Ui.ClipboardDir, "CF_UNICODETEXT"), System.Text.Encoding.Unicode);
+                Assert.Contains("apple words", text);
+                Assert.Contains("banana words", text);
+            });
+        }
+
+        [Fact]
         public void B10_UndoRedoAndTheirLists()
         {
             Ui.Run(delegate

@@ -225,6 +225,22 @@ namespace BelsaTra.Tests
             get { return Viewer.Model == null ? 0 : Viewer.Model.Count; }
         }
 
+        /// <summary>Drags a marked area across the shown page, from top to bottom (fractions of its height).</summary>
+        protected void Drag(float top, float bottom)
+        {
+            MethodInfo sheet = typeof(SolidFramework.Forms.PdfViewer).GetMethod("GetSheet", BindingFlags.Instance | BindingFlags.NonPublic);
+            RectangleF r = (RectangleF)sheet.Invoke(Viewer, null);
+            Mouse("PageArea_MouseDown", r.X + 2, r.Y + r.Height * top);
+            Mouse("PageArea_MouseMove", r.Right - 2, r.Y + r.Height * bottom);
+            Mouse("PageArea_MouseUp", r.Right - 2, r.Y + r.Height * bottom);
+        }
+
+        private void Mouse(string handler, float x, float y)
+        {
+            typeof(SolidFramework.Forms.PdfViewer).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Viewer, new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0) });
+        }
+
         /// <summary>The ToolStripItem (in any ToolStrip or menu of the form) or the Control with this Name.</summary>
         protected static object Find(Control root, string name)
         {

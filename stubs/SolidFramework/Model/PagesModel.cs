@@ -175,8 +175,9 @@ namespace SolidFramework.Model.Pdf.Pages
 
         /// <summary>
         /// Writes the pages to path with PDFsharp, encrypted again when the opened document was.
-        /// selectedOnly: only the selected pages (all when none is selected). asCopy: the model keeps its
-        /// OriginalPath and Modified state. overwrite: replace an existing file (otherwise an IOException).
+        /// selectedOnly: only the selected pages, in the order of Selection (all when none is selected).
+        /// asCopy: the model keeps its OriginalPath and Modified state. overwrite: replace an existing
+        /// file (otherwise an IOException).
         /// </summary>
         public void Save(string path, bool selectedOnly = false, bool asCopy = false, bool overwrite = true)
         {
@@ -185,7 +186,7 @@ namespace SolidFramework.Model.Pdf.Pages
             {
                 list = pages;
                 if (selectedOnly && selection.Count > 0)
-                    list = selection.Where(i => i >= 0 && i < pages.Count).Distinct().OrderBy(i => i).Select(i => pages[i]).ToList();
+                    list = selection.Where(i => i >= 0 && i < pages.Count).Distinct().Select(i => pages[i]).ToList();
             }
             if (!overwrite && File.Exists(path))
                 throw new IOException("The file already exists: " + path);
