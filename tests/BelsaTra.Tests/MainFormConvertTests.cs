@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using BelsaTra.App;
 using BelsaTra.App.Options;
@@ -99,7 +98,6 @@ namespace BelsaTra.Tests
                 return string.Join("\n", zip.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
         }
 
-        /// <summary>Moves the mouse on the page area: a drag from top to bottom (fractions of the page height); equal: a click.</summary>
         private void Convert(string button, string output)
         {
             Click(button);

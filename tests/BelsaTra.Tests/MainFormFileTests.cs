@@ -248,14 +248,7 @@ namespace BelsaTra.Tests
                 Assert.Contains("banana words", text);
                 Assert.DoesNotContain("apple", text);
                 Assert.Contains(Clipboard(), n => n.StartsWith("CF_BITMAP"));
-                Control area = Field<Control>(Viewer, "pageArea");
-                var press = typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                int x = area.Width / 2, y = area.Height / 2;
-                press.Invoke(area, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x - 60, y - 60, 0) });
-                typeof(Control).GetMethod("OnMouseMove", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(area, new object[] { new MouseEventArgs(MouseButtons.Left, 0, x + 60, y + 60, 0) });
-                typeof(Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(area, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x + 60, y + 60, 0) });
+                Drag(0.4f, 0.6f);
                 Assert.NotEmpty(Viewer.Model.PageSelections);
                 foreach (string file in Directory.GetFiles(Ui.ClipboardDir))
                     File.Delete(file);

@@ -225,7 +225,7 @@ namespace BelsaTra.Tests
             get { return Viewer.Model == null ? 0 : Viewer.Model.Count; }
         }
 
-        /// <summary>Drags a marked area across the shown page, from top to bottom (fractions of its height).</summary>
+        /// <summary>Moves the mouse on the page area: a drag from top to bottom (fractions of the page height); equal: a click.</summary>
         protected void Drag(float top, float bottom)
         {
             MethodInfo sheet = typeof(SolidFramework.Forms.PdfViewer).GetMethod("GetSheet", BindingFlags.Instance | BindingFlags.NonPublic);

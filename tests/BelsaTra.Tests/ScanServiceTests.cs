@@ -20,6 +20,7 @@ namespace BelsaTra.Tests
     {
         private static readonly string NL = Environment.NewLine;
         private static readonly int ThisPid = Process.GetCurrentProcess().Id;
+        private static readonly string ServiceExe = Path.Combine(Path.GetDirectoryName(typeof(Scanners).Assembly.Location), "SolidScanService.exe");
 
         /// <summary>
         /// The service started by hand; its temp and ApplicationData folders lie in Root, which
@@ -38,8 +39,7 @@ namespace BelsaTra.Tests
                 Directory.CreateDirectory(Root);
                 TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
-                string exe = Path.Combine(Path.GetDirectoryName(typeof(Scanners).Assembly.Location), "SolidScanService.exe");
-                ProcessStartInfo info = new ProcessStartInfo(exe, clientPid + " " + ((IPEndPoint)listener.LocalEndpoint).Port + " False " + twain);
+                ProcessStartInfo info = new ProcessStartInfo(ServiceExe, clientPid + " " + ((IPEndPoint)listener.LocalEndpoint).Port + " False " + twain);
                 info.UseShellExecute = false;
                 info.EnvironmentVariables["TMPDIR"] = Root;
                 info.EnvironmentVariables["XDG_CONFIG_HOME"] = Root;
@@ -121,8 +121,7 @@ namespace BelsaTra.Tests
             }
 
             // Started with no arguments there is no client to watch or connect to: it keeps running.
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(Scanners).Assembly.Location), "SolidScanService.exe");
-            using (Process alone = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false }))
+            using (Process alone = Process.Start(new ProcessStartInfo(ServiceExe) { UseShellExecute = false }))
             {
                 Assert.False(alone.WaitForExit(3000), "the service without a client ended");
                 alone.Kill();
