@@ -195,10 +195,9 @@ namespace SolidScanService
             // ImageType=0
             // DPI=300.
 
-            string[] clientMessages;
             // Trailing CR/LF characters are stripped so the last value (DPI) carries no newline.
             string clientMessage = message.TrimEnd(Environment.NewLine.ToCharArray());
-            clientMessages = clientMessage.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] clientMessages = clientMessage.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             // Split('=')[1] keeps only the text between the first and second '='. The device value
             // may start with a space because scanner Ids are sent as "Id = n".
             string deviceMessage = clientMessages[1].Split('=')[1];
@@ -370,16 +369,16 @@ namespace SolidScanService
             {
                 // need to parse out the device and protocol from the message
                 string cleanMessage = message.TrimEnd(Environment.NewLine.ToCharArray());
-                string[] sendMessages = cleanMessage.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-                string deviceMessage = sendMessages[1].Split('=')[1];
-                string protocolMessage = sendMessages[2].Split('=')[1];
+                string[] clientMessages = cleanMessage.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                string deviceMessage = clientMessages[1].Split('=')[1];
+                string protocolMessage = clientMessages[2].Split('=')[1];
                 deviceMessage = deviceMessage.TrimStart(' ');
                 if (protocolMessage == SolidFramework.Imaging.ScannerProtocol.Twain.ToString())
                 {
                     Tracing.Instance.WriteLine("In GetCapabilities calling Twain open on device: " + deviceMessage);
                     // The source is opened only long enough to read its capabilities and is closed
                     // before the reply is sent.
-                    TwainLib.TwRC rc = tw.Open(tw.Scanners[(int)Convert.ToInt16(deviceMessage)]);
+                    TwainLib.TwRC rc = tw.Open(tw.Scanners[Convert.ToInt16(deviceMessage)]);
                     if (rc != TwainLib.TwRC.Success)
                     {
                         Tracing.Instance.WriteLine("Opening device: " + deviceMessage + " failed.");
@@ -425,10 +424,10 @@ namespace SolidScanService
         private void EnableLogging(string message)
         {
             string cleanMessage = message.TrimEnd(Environment.NewLine.ToCharArray());
-            string[] sendMessages = cleanMessage.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] clientMessages = cleanMessage.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             // Convert.ToBoolean accepts "True" or "False" in any case. Other text throws
             // FormatException.
-            bool enableLogging = Convert.ToBoolean(sendMessages[1].Split('=')[1]);
+            bool enableLogging = Convert.ToBoolean(clientMessages[1].Split('=')[1]);
             Tracing.Instance.DoLogging = enableLogging;
             comms.StartReceive();
         }
