@@ -332,7 +332,7 @@ namespace BelsaTra.Program
         }
 
         /// <summary>The controls a macro may press that are not on the form.</summary>
-        private IList<Control> GetExtraStuff()
+        private IList<Control> GetSurrogateButtons()
         {
             return new Control[]
             {

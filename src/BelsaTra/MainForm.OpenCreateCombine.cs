@@ -85,22 +85,21 @@
                     {
                         if (loadFiles != null)
                         {
-                            var loadFiles1 = new List<string>();
+                            var acceptedFiles = new List<string>();
                             var droppables = GetDroppableTypes();
 
                             foreach (var loadFile in loadFiles)
                             {
-                                string extension;
                                 // Path.GetExtension keeps the leading dot, so the droppable list
                                 // is expected to hold entries like ".pdf" in lower case.
-                                extension = Path.GetExtension(loadFile).ToLower(CultureInfo.InvariantCulture);
+                                string extension = Path.GetExtension(loadFile).ToLower(CultureInfo.InvariantCulture);
                                 if (droppables.Contains(extension))
                                 {
                                     // A null or empty entry is dropped here, but only after
                                     // GetExtension has already run on it.
                                     if (!string.IsNullOrEmpty(loadFile))
                                     {
-                                        loadFiles1.Add(loadFile);
+                                        acceptedFiles.Add(loadFile);
                                     }
                                 }
                                 else
@@ -115,7 +114,7 @@
                                         {
                                             if (v.ToUpperInvariant() == "PRINT")
                                             {
-                                                loadFiles1.Add(loadFile);
+                                                acceptedFiles.Add(loadFile);
                                                 break;
                                             }
                                         }
@@ -125,9 +124,9 @@
 
                             // Nothing is handed on when every file was filtered out, so the UI is
                             // never locked for an empty set.
-                            if (loadFiles1.Count > 0)
+                            if (acceptedFiles.Count > 0)
                             {
-                                HandleDroppedFiles(loadFiles1);
+                                HandleDroppedFiles(acceptedFiles);
                             }
                         }
                     }
@@ -148,8 +147,6 @@
                         var createPDFs = new List<string>();
                         var macros = new List<string>();
 
-                        string folder;
-                        string extension;
                         foreach (var source in sources)
                         {
                             // The duplicate key is the lower-cased path with its extension
@@ -157,12 +154,12 @@
                             // as one entry and only the first one dropped is kept. This stops a
                             // created PDF from being opened twice or overwriting a PDF that was
                             // dropped with it.
-                            folder = Path.ChangeExtension(source.ToLower(), "");
-                            if (!unique.Contains(folder))
+                            string duplicateKey = Path.ChangeExtension(source.ToLower(), "");
+                            if (!unique.Contains(duplicateKey))
                             {
-                                unique.Add(folder);
+                                unique.Add(duplicateKey);
 
-                                extension = Path.GetExtension(source).ToUpperInvariant();
+                                string extension = Path.GetExtension(source).ToUpperInvariant();
                                 if (extension == ".PDF")
                                 {
                                     pdfs.Add(source);
@@ -241,7 +238,7 @@
                             {
                                 App.MacroEngine.IsActive = true;
                                 App.MacroForm.Attach(this);
-                                App.MacroEngine.Instance.SetCurrentForm(this, this.GetExtraStuff());
+                                App.MacroEngine.Instance.SetCurrentForm(this, this.GetSurrogateButtons());
                             }
 
                             App.MacroEngine.Instance.LaunchMacro(macros[0]);
@@ -277,8 +274,7 @@
 
                         foreach (var pair in paths)
                         {
-                            string fullPath;
-                            fullPath = pair.Key;
+                            string fullPath = pair.Key;
                             results.Add(fullPath, SolidFramework.Converters.Plumbing.ConversionStatus.Success);
 
                             // Options are applied to every file before any PDF/A or OCR step, so
@@ -374,8 +370,7 @@
 
                                 foreach (var pair in paths)
                                 {
-                                    string fullPath;
-                                    fullPath = pair.Key;
+                                    string fullPath = pair.Key;
 
                                     // The converter is reused, so its sources are cleared for each
                                     // file so that only one file is converted at a time.
@@ -459,8 +454,7 @@
 
                             foreach (var pair in paths)
                             {
-                                string fullPath;
-                                fullPath = pair.Key;
+                                string fullPath = pair.Key;
 
                                 using (var document = new SolidFramework.Pdf.PdfDocument(fullPath))
                                 {
@@ -483,8 +477,7 @@
                                     if (hasScans)
                                     {
                                         solidProcess.Transform(document);
-                                        var tr = solidProcess.TransformationResult;
-                                        if (tr.Status == SolidFramework.Interop.NativeError.SUCCESS)
+                                        if (solidProcess.TransformationResult.Status == SolidFramework.Interop.NativeError.SUCCESS)
                                         {
                                             // The optimised save happens only for documents that
                                             // went through OCR.
@@ -501,27 +494,25 @@
                                 }
                             }
 
-                            var transformer2 = new SolidFramework.Pdf.Transformers.TextWatermarkTransformer();
-                            transformer2.TextWatermark = GetTrialTextWatermark();
+                            var watermarkTransformer = new SolidFramework.Pdf.Transformers.TextWatermarkTransformer();
+                            watermarkTransformer.TextWatermark = GetTrialTextWatermark();
 
                             // The watermark pass runs only when a trial watermark is returned.
                             // With a null watermark the files are not opened again.
-                            if (transformer2.TextWatermark != null)
+                            if (watermarkTransformer.TextWatermark != null)
                             {
-                                solidProcess = new SolidProcess(transformer2, this);
+                                solidProcess = new SolidProcess(watermarkTransformer, this);
 
                                 foreach (var pair in paths)
                                 {
-                                    string fullPath;
-                                    fullPath = pair.Key;
+                                    string fullPath = pair.Key;
 
                                     using (var document = new SolidFramework.Pdf.PdfDocument(fullPath))
                                     {
                                         document.Open(password);
 
                                         solidProcess.Transform(document);
-                                        var tr = solidProcess.TransformationResult;
-                                        if (tr.Status == SolidFramework.Interop.NativeError.SUCCESS)
+                                        if (solidProcess.TransformationResult.Status == SolidFramework.Interop.NativeError.SUCCESS)
                                         {
                                             // A plain SaveAs is used here, unlike the optimised
                                             // save after OCR.
@@ -544,8 +535,7 @@
                             // reload the active document if it's part of the set we just postprocessed
                             foreach (var pair in paths)
                             {
-                                string fullPath;
-                                fullPath = pair.Key;
+                                string fullPath = pair.Key;
 
                                 // The path comparison ignores case, matching how Windows treats
                                 // file names.
@@ -595,8 +585,6 @@
                             App.Options.OptionsStorage.Current.CreateCurrentSelectedFolder,
                             sourcePath,
                             false);
-
-                        GetDroppableTypes();
 
                         DialogResult result = DialogResult.OK;
                         bool forAllFiles = false;
@@ -668,8 +656,8 @@
                                                 dlg.Filter = @global.ImportFileFilter;
                                                 dlg.InitialDirectory = Path.GetDirectoryName(proposed);
                                                 dlg.FileName = Path.GetFileName(proposed);
-                                                var result2 = dlg.ShowDialog();
-                                                switch (result2)
+                                                var saveResult = dlg.ShowDialog();
+                                                switch (saveResult)
                                                 {
                                                     case DialogResult.Cancel:
                                                         cancel = true;
@@ -763,8 +751,8 @@
                     {
                         // Both flags start true, so an empty list would show the Word panel,
                         // because it is checked last.
-                        bool isP = true;
-                        bool isW = true;
+                        bool isPowerPoint = true;
+                        bool isWord = true;
 
                         foreach (string path in paths)
                         {
@@ -776,37 +764,34 @@
                                 case ".RTF":
                                 case ".TXT":
                                     {
-                                        isP = false;
+                                        isPowerPoint = false;
                                         break;
                                     }
                                 case ".PPTX":
                                 case ".PPT":
                                     {
-                                        isW = false;
+                                        isWord = false;
                                         break;
                                     }
                                 default:
                                     {
-                                        isP = false;
-                                        isW = false;
+                                        isPowerPoint = false;
+                                        isWord = false;
                                         break;
                                     }
                             }
                         }
 
-                        App.Options.OptionPanels initialPanel;
-                        App.Options.OptionPanels visiblePanels;
+                        App.Options.OptionPanels initialPanel = App.Options.OptionPanels.PDFCreate;
+                        App.Options.OptionPanels visiblePanels = App.Options.OptionPanels.General | App.Options.OptionPanels.Load | App.Options.OptionPanels.PDFCreate;
 
-                        initialPanel = App.Options.OptionPanels.PDFCreate;
-                        visiblePanels = App.Options.OptionPanels.General | App.Options.OptionPanels.Load | App.Options.OptionPanels.PDFCreate;
-
-                        if (isP)
+                        if (isPowerPoint)
                         {
                             initialPanel = App.Options.OptionPanels.PowerPoint;
                             visiblePanels |= App.Options.OptionPanels.PowerPoint;
                         }
 
-                        if (isW)
+                        if (isWord)
                         {
                             initialPanel = App.Options.OptionPanels.Word;
                             visiblePanels |= App.Options.OptionPanels.Word;
@@ -1106,16 +1091,16 @@
 
                         foreach (var path in me.combinePaths)
                         {
-                            int position2 = 0;
+                            int insertPosition = 0;
                             // Before the first insert the model may be null, so the first file
                             // goes in at position 0.
                             if (me.pdfViewer1.Model != null)
                             {
-                                position2 = me.pdfViewer1.Model.Count;
+                                insertPosition = me.pdfViewer1.Model.Count;
                             }
 
                             bool createPDFAAlways = App.Options.OptionsStorage.Current.PdfACreateAlways;
-                            me.pdfViewer1.InsertFile(position2, path, createPDFAAlways, false);
+                            me.pdfViewer1.InsertFile(insertPosition, path, createPDFAAlways, false);
 
                             position++;
                             me.combineProgress.SetPosition(position);
