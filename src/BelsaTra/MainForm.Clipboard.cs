@@ -94,7 +94,7 @@ namespace BelsaTra.Program
                 }
                 else
                 {
-                    copySelectedAreas = ConverttoSelectedAreas(pdfViewer1.Model.PageSelections);
+                    copySelectedAreas = ConvertToSelectedAreas(pdfViewer1.Model.PageSelections);
                 }
             }
             else
@@ -112,7 +112,7 @@ namespace BelsaTra.Program
                 }
                 else
                 {
-                    copySelectedAreas = ConverttoSelectedAreas(pdfViewer1.Model.PageSelections);
+                    copySelectedAreas = ConvertToSelectedAreas(pdfViewer1.Model.PageSelections);
                     var newPage = new Dictionary<int, int>();
                     var remapped = new HashSet<SelectedArea>();
                     var p = 0;
@@ -218,8 +218,8 @@ namespace BelsaTra.Program
                 textJobEnvelope.KeepInvisibleText = OptionsStorage.Current.KeepInvisibleText;
                 textJobEnvelope.OcrMode = TextRecovery.Never;
                 textJobEnvelope.NseMode = OptionsStorage.Current.TextRecoveryNSE;
-                // Code page 65001 is UTF-8. The output is read back below with Encoding.UTF8.
-                textJobEnvelope.Encoding = Encoding.GetEncoding(65001);
+                // The output is read back below with the same encoding.
+                textJobEnvelope.Encoding = Encoding.UTF8;
                 textJobEnvelope.LineLength = OptionsStorage.Current.TextLineLength;
                 textJobEnvelope.LineTerminator = OptionsStorage.Current.TextTerminator;
                 textJobEnvelope.SourcePath = tempPath;
@@ -258,7 +258,7 @@ namespace BelsaTra.Program
                     dataJobEnvelope.SelectedAreas = copySelectedAreas;
                     dataJobEnvelope.PageRange = copyRange;
                     dataJobEnvelope.SourcePath = tempPath;
-                    dataJobEnvelope.Encoding = Encoding.GetEncoding(65001);
+                    dataJobEnvelope.Encoding = Encoding.UTF8;
                     dataJobEnvelope.LineTerminator = LineTerminator.Windows;
                     dataJobEnvelope.Delimiter = DelimiterOptions.Auto;
                     dataJobEnvelope.OcrMode = TextRecovery.Never;
@@ -301,12 +301,12 @@ namespace BelsaTra.Program
                 }
 
                 // freeze the UI until all conversions are done
-                var progress2 = new ProgressForm();
-                progress2.DockControl = dockControl;
-                progress2.SetProgressByMultipleJobs(conversionsJob);
-                progress2.ShowDialog(this);
+                var conversionsProgress = new ProgressForm();
+                conversionsProgress.DockControl = dockControl;
+                conversionsProgress.SetProgressByMultipleJobs(conversionsJob);
+                conversionsProgress.ShowDialog(this);
 
-                if (!progress2.Cancelled)
+                if (!conversionsProgress.Cancelled)
                 {
                     Logging.Instance.WriteLine("After Conversions");
 
@@ -347,7 +347,7 @@ namespace BelsaTra.Program
                                 bytes[j + 1] = 0;
 
                                 // CF_UNICODETEXT
-                                uint cfDib = 13;
+                                uint cfUnicodeText = 13;
                                 var dwBytes = (uint)bytes.Length;
                                 // Once SetClipboardData succeeds, the system owns this memory, so
                                 // it is not freed here.
@@ -355,7 +355,7 @@ namespace BelsaTra.Program
                                 var pClip = GlobalLock(hClip);
                                 Marshal.Copy(bytes, 0, pClip, bytes.Length);
                                 GlobalUnlock(hClip);
-                                SetClipboardData(cfDib, hClip);
+                                SetClipboardData(cfUnicodeText, hClip);
                             }
                         }
 
@@ -517,8 +517,8 @@ namespace BelsaTra.Program
 
                                     BitBlt(srcDC, 0, 0, image.Width, image.Height, loadedBitmapDC, 0, 0, TernaryRasterOperations.SRCCOPY);
                                     // CF_BITMAP
-                                    uint cfDib = 2;
-                                    SetClipboardData(cfDib, hBitMapClip);
+                                    uint cfBitmap = 2;
+                                    SetClipboardData(cfBitmap, hBitMapClip);
                                     grfx.ReleaseHdc(loadedBitmapDC);
                                     DeleteObject(hbitmap);
                                 }
@@ -526,7 +526,7 @@ namespace BelsaTra.Program
                                 {
                                     if (grfx != null)
                                     {
-                                        ((IDisposable)grfx).Dispose();
+                                        grfx.Dispose();
                                     }
                                 }
 
@@ -537,7 +537,7 @@ namespace BelsaTra.Program
                             {
                                 if (scrgrfx != null)
                                 {
-                                    ((IDisposable)scrgrfx).Dispose();
+                                    scrgrfx.Dispose();
                                 }
                             }
                         }
@@ -572,13 +572,13 @@ namespace BelsaTra.Program
                                 {
                                     // The registered name "Csv" is the format id that other
                                     // programs look up when they paste.
-                                    var cfDib = RegisterClipboardFormatA("Csv");
+                                    var cfCsv = RegisterClipboardFormatA("Csv");
                                     var dwBytes = (uint)bytes.Length;
                                     var hClip = GlobalAlloc(GlobalMemoryFlags.GMEM_DDESHARE, dwBytes);
                                     var pClip = GlobalLock(hClip);
                                     Marshal.Copy(bytes, 0, pClip, bytes.Length);
                                     GlobalUnlock(hClip);
-                                    SetClipboardData(cfDib, hClip);
+                                    SetClipboardData(cfCsv, hClip);
                                 }
                             }
                         }
@@ -608,12 +608,12 @@ namespace BelsaTra.Program
                                 Directory.CreateDirectory(startImagesFolder);
 
                                 var imagesFiles = Directory.GetFiles(imagesFolderNameOldActual, "*.*", SearchOption.TopDirectoryOnly);
-                                foreach (var destFile in imagesFiles)
+                                foreach (var imageFile in imagesFiles)
                                 {
                                     // Use static Path methods to extract only the file name from the path.
-                                    var fileName = Path.GetFileName(destFile);
-                                    var destFileNew = Path.Combine(startImagesFolder, fileName);
-                                    File.Copy(destFile, destFileNew, true);
+                                    var fileName = Path.GetFileName(imageFile);
+                                    var imageFileCopy = Path.Combine(startImagesFolder, fileName);
+                                    File.Copy(imageFile, imageFileCopy, true);
                                 }
 
                                 // replace the images folder to one near the temp file
@@ -660,16 +660,16 @@ namespace BelsaTra.Program
                                     "StartFragment:" + fragmentBegin.ToString("D10") + Environment.NewLine +
                                     "EndFragment:" + fragmentEnd.ToString("D10") + Environment.NewLine;
                                 var htmlDocument = htmlHeader + text;
-                                var bytes2 = Encoding.UTF8.GetBytes(htmlDocument);
+                                var documentBytes = Encoding.UTF8.GetBytes(htmlDocument);
                                 // "HTML Format" is the registered clipboard name. Its data is the
                                 // header plus UTF-8 HTML, with offsets counted in bytes.
-                                var cfDib = RegisterClipboardFormatA("HTML Format");
-                                var dwBytes2 = (uint)bytes2.Length;
-                                var hClip2 = GlobalAlloc(GlobalMemoryFlags.GMEM_DDESHARE, dwBytes2);
-                                var pClip2 = GlobalLock(hClip2);
-                                Marshal.Copy(bytes2, 0, pClip2, bytes2.Length);
-                                GlobalUnlock(hClip2);
-                                SetClipboardData(cfDib, hClip2);
+                                var cfHtml = RegisterClipboardFormatA("HTML Format");
+                                var dwBytes = (uint)documentBytes.Length;
+                                var hClip = GlobalAlloc(GlobalMemoryFlags.GMEM_DDESHARE, dwBytes);
+                                var pClip = GlobalLock(hClip);
+                                Marshal.Copy(documentBytes, 0, pClip, documentBytes.Length);
+                                GlobalUnlock(hClip);
+                                SetClipboardData(cfHtml, hClip);
                             }
                         }
 
@@ -685,13 +685,13 @@ namespace BelsaTra.Program
                                 var bytes = Encoding.UTF8.GetBytes(text);
                                 // "Rich Text Format" is the registered RTF clipboard name. The
                                 // bytes are the RTF file contents.
-                                var cfDib = RegisterClipboardFormatA("Rich Text Format");
-                                var dwBytes2 = (uint)bytes.Length;
-                                var hClip2 = GlobalAlloc(GlobalMemoryFlags.GMEM_DDESHARE, dwBytes2);
-                                var pClip2 = GlobalLock(hClip2);
-                                Marshal.Copy(bytes, 0, pClip2, bytes.Length);
-                                GlobalUnlock(hClip2);
-                                SetClipboardData(cfDib, hClip2);
+                                var cfRtf = RegisterClipboardFormatA("Rich Text Format");
+                                var dwBytes = (uint)bytes.Length;
+                                var hClip = GlobalAlloc(GlobalMemoryFlags.GMEM_DDESHARE, dwBytes);
+                                var pClip = GlobalLock(hClip);
+                                Marshal.Copy(bytes, 0, pClip, bytes.Length);
+                                GlobalUnlock(hClip);
+                                SetClipboardData(cfRtf, hClip);
                             }
                         }
 

@@ -94,8 +94,8 @@ namespace BelsaTra.Program
 
                     // The entry for the current file must carry FileListData in its Tag, or this
                     // line throws.
-                    string ownerpassword = (selectedItem.Tag as FileListData).Password;
-                    DialogResult result = VerifyOwnerPassword(pdfViewer1.Model.OriginalPath, ref ownerpassword);
+                    string ownerPassword = (selectedItem.Tag as FileListData).Password;
+                    DialogResult result = VerifyOwnerPassword(pdfViewer1.Model.OriginalPath, ref ownerPassword);
 
                     if (result == DialogResult.Cancel)
                     {
@@ -103,7 +103,7 @@ namespace BelsaTra.Program
                         return;
                     }
 
-                    (selectedItem.Tag as FileListData).Password = ownerpassword;
+                    (selectedItem.Tag as FileListData).Password = ownerPassword;
                 }
                 else
                 {
@@ -192,15 +192,15 @@ namespace BelsaTra.Program
                 pdfViewer1.ClearSelections();
             }
 
-            SelectedAreas areas = ConverttoSelectedAreas(selectedArea);
-            bool prompt2 = OptionsStorage.Current.PromptForOptions;
+            SelectedAreas areas = ConvertToSelectedAreas(selectedArea);
+            bool promptForOptions = OptionsStorage.Current.PromptForOptions;
 
             // PDF/A conversion never shows the options dialog, whatever the user setting.
-            prompt2 &= converterType != ConverterType.PDFtoPDFA;
+            promptForOptions &= converterType != ConverterType.PDFtoPDFA;
 
             // ShowOptions also returns Cancel when a language change forces a restart. The
             // conversion is then abandoned like a user cancel.
-            if (prompt2 == true && ShowOptions(GetDefaultOptionsPanel(), GetVisibleOptionsPanels()) != DialogResult.OK)
+            if (promptForOptions == true && ShowOptions(GetDefaultOptionsPanel(), GetVisibleOptionsPanels()) != DialogResult.OK)
             {
                 File.Delete(tempOutputPath);
                 return;
@@ -544,14 +544,14 @@ namespace BelsaTra.Program
             UpdateUI();
         }
 
-        private delegate void MethodpdfViewer1_PagesChangedd(object sender, PagesChangedEventArgs e);
+        private delegate void MethodpdfViewer1_PagesChanged(object sender, PagesChangedEventArgs e);
 
         private void pdfViewer1_PagesChanged(object sender, PagesChangedEventArgs e)
         {
             // Marshalled to the UI thread for the same reason as the thumbnail event.
             if (this.InvokeRequired == true)
             {
-                BeginInvoke(new MethodpdfViewer1_PagesChangedd(pdfViewer1_PagesChanged), new object[] { sender, e });
+                BeginInvoke(new MethodpdfViewer1_PagesChanged(pdfViewer1_PagesChanged), new object[] { sender, e });
                 return;
             }
 
@@ -688,7 +688,7 @@ namespace BelsaTra.Program
         /// </summary>
         private void DoShowOptions()
         {
-            if (OfficeCalledType != global::BelsaTra.Program.OfficeCalledType.None)
+            if (OfficeCalledType != OfficeCalledType.None)
             {
                 this.ShowOptions(GetDefaultOptionsPanel(), GetVisibleOptionsPanels());
             }
@@ -898,10 +898,10 @@ namespace BelsaTra.Program
 
         private void batchConvertButton_Click(object sender, EventArgs e)
         {
-            BeginInvoke(new MainForm.MethodNoArguments(DobatchConvertButton));
+            BeginInvoke(new MainForm.MethodNoArguments(DoBatchConvertButton));
         }
 
-        private void DobatchConvertButton()
+        private void DoBatchConvertButton()
         {
             // Batch mode converts every file in the list without page-range prompts or result
             // messages.

@@ -394,21 +394,21 @@ namespace BelsaTra.Program
         private void RemovePDFA()
         {
             string path = this.pdfViewer1.Model.OriginalPath;
-            using (SolidFramework.ThreadLock tkl = new SolidFramework.ThreadLock())
+            using (new SolidFramework.ThreadLock())
             {
-                using (PdfDocument saveAsDocument = new PdfDocument(path))
+                using (PdfDocument pdfDocument = new PdfDocument(path))
                 {
-                    saveAsDocument.Open();
+                    pdfDocument.Open();
 
-                    PdfDictionary catalogDictionary = saveAsDocument.CatalogDictionary;
+                    PdfDictionary catalogDictionary = pdfDocument.CatalogDictionary;
                     // Metadata is cleared and saved only when the catalog holds it, so files
                     // without it are not rewritten.
                     if (catalogDictionary.ContainsKey("Metadata"))
                     {
                         catalogDictionary.ClearMetadata();
 
-                        saveAsDocument.Dirty = true;
-                        saveAsDocument.Save();
+                        pdfDocument.Dirty = true;
+                        pdfDocument.Save();
                     }
                 }
             }
@@ -631,11 +631,10 @@ namespace BelsaTra.Program
                 return;
             }
 
-            int index = dlg.FilterIndex;
             ValidationMode currentMode = ValidationMode.None;
             // The filter index chosen in the dialog decides the target standard. Plain PDF, index
             // 1, strips any existing archival claim.
-            switch (index)
+            switch (dlg.FilterIndex)
             {
                 case 1:
                     if (this.pdfViewer1.Model.ClaimedValidationMode != ValidationMode.None)
@@ -707,21 +706,21 @@ namespace BelsaTra.Program
             {
                 // Created or scanned files with plain PDF chosen still get the configured standard
                 // when always creating archival files is enabled.
-                bool useLimits = false;
+                bool convertToPDFA = false;
                 if (currentMode == ValidationMode.None)
                 {
-                    useLimits = OptionsStorage.Current.PdfACreateAlways;
-                    if (useLimits)
+                    convertToPDFA = OptionsStorage.Current.PdfACreateAlways;
+                    if (convertToPDFA)
                     {
                         currentMode = OptionsStorage.Current.PdfAValidationMode;
                     }
                 }
                 else
                 {
-                    useLimits = true;
+                    convertToPDFA = true;
                 }
 
-                this.PostSaveProcessing(this.pdfViewer1.Model, wasCreatedOrScanned, useLimits, currentMode);
+                this.PostSaveProcessing(this.pdfViewer1.Model, wasCreatedOrScanned, convertToPDFA, currentMode);
             }
 
             this.EnableCommands();
@@ -880,13 +879,13 @@ namespace BelsaTra.Program
             {
                 if (isSelectedArea)
                 {
-                    // Bit 16 of the access permissions is tested, and the owner password is needed
-                    // when that bit is clear. Both branches currently test the same bit.
-                    needOwner = (0 == ((int)this.pdfViewer1.Model.ReadOnlyInfo.AccessPermissions & 16));
+                    // The copy permission is tested, and the owner password is needed when it is
+                    // not granted. Both branches currently test the same permission.
+                    needOwner = (0 == (this.pdfViewer1.Model.ReadOnlyInfo.AccessPermissions & AccessPermissions.Copy));
                 }
                 else
                 {
-                    needOwner = (0 == ((int)this.pdfViewer1.Model.ReadOnlyInfo.AccessPermissions & 16));
+                    needOwner = (0 == (this.pdfViewer1.Model.ReadOnlyInfo.AccessPermissions & AccessPermissions.Copy));
                 }
             }
             
@@ -1030,7 +1029,7 @@ namespace BelsaTra.Program
         /// Builds PDF-space areas from the viewer's page selections. A null input gives a null
         /// result, and an empty collection gives an empty set.
         /// </summary>
-        private SelectedAreas ConverttoSelectedAreas(ReadOnlyCollection<PageSelection> pageSelections)
+        private SelectedAreas ConvertToSelectedAreas(ReadOnlyCollection<PageSelection> pageSelections)
         {
             SelectedAreas result = null;
             if (pageSelections != null)
@@ -1040,8 +1039,8 @@ namespace BelsaTra.Program
                 {
                     // The page height is used for the vertical flip and the page width for
                     // horizontal mirroring. Fractional parts are truncated by the int casts.
-                    int size1 = (int)selection.Page.Height;
-                    int size2 = (int)selection.Page.Width;
+                    int pageHeight = (int)selection.Page.Height;
+                    int pageWidth = (int)selection.Page.Width;
                     int width = (int)selection.Area.Size.Width;
                     int height = (int)selection.Area.Size.Height;
 
@@ -1051,7 +1050,7 @@ namespace BelsaTra.Program
                     // measured from the top, so the top edge plus height is flipped against the
                     // page height. For example, on a page 792 high, an area at Y 100 with height
                     // 50 gives bottom 642.
-                    int bottom = size1 - (int)(selection.Area.Location.Y + height);
+                    int bottom = pageHeight - (int)(selection.Area.Location.Y + height);
                     // The combined rotation must come out as 0, 90, 180 or 270, because any other
                     // value ends in the exception below. Both the rotation stored in the file and
                     // the rotation applied in the viewer count toward it.
@@ -1063,7 +1062,7 @@ namespace BelsaTra.Program
                         case 90:
                             {
                                 int x = left;
-                                left = size1 - (bottom + height);
+                                left = pageHeight - (bottom + height);
                                 bottom = x;
                                 int y = height;
                                 height = width;
@@ -1074,8 +1073,8 @@ namespace BelsaTra.Program
                         // At 180 degrees both axes are mirrored, so each edge is measured from the
                         // opposite side of the page and the size stays the same.
                         case 180:
-                            left = size2 - (left + width);
-                            bottom = size1 - (bottom + height);
+                            left = pageWidth - (left + width);
+                            bottom = pageHeight - (bottom + height);
                             break;
 
                         // At 270 degrees the axes are swapped the other way from the 90 degree
@@ -1084,7 +1083,7 @@ namespace BelsaTra.Program
                         case 270:
                             {
                                 int x = bottom;
-                                bottom = size2 - (left + width);
+                                bottom = pageWidth - (left + width);
                                 left = x;
                                 int y = height;
                                 height = width;
