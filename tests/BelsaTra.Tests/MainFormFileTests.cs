@@ -7,11 +7,11 @@ using Xunit;
 
 namespace BelsaTra.Tests
 {
-    /// <summary>The file jobs B1-B10 through MainForm as the program builds it.</summary>
+    /// <summary>The file jobs through MainForm as the program builds it.</summary>
     public class MainFormFileTests : MainFormTest
     {
         [Fact]
-        public void B1_StartWithFilesOnCommandLine()
+        public void StartWithFilesOnCommandLine()
         {
             Ui.Run(delegate
             {
@@ -30,7 +30,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B2_OpenTwoPdfsThroughFileDialog()
+        public void OpenTwoPdfsThroughFileDialog()
         {
             Ui.Run(delegate
             {
@@ -46,7 +46,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B3_RecentFilesInMenuAndStartPage()
+        public void RecentFilesInMenuAndStartPage()
         {
             Ui.Run(delegate
             {
@@ -69,7 +69,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B4_CreatePdfsFromTextAndImage()
+        public void CreatePdfsFromTextAndImage()
         {
             Ui.Run(delegate
             {
@@ -95,7 +95,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B4_OverwritePromptCancelStopsYesOverwrites()
+        public void OverwritePromptCancelStopsYesOverwrites()
         {
             Ui.Run(delegate
             {
@@ -127,7 +127,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B5_CombineTwoPdfsWithProgress()
+        public void CombineTwoPdfsWithProgress()
         {
             Ui.Run(delegate
             {
@@ -162,7 +162,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B6_InsertPdfAndImage()
+        public void InsertPdfAndImage()
         {
             Ui.Run(delegate
             {
@@ -185,7 +185,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B7_SaveAsPdfA2bThenPlainPdf()
+        public void SaveAsPdfA2bThenPlainPdf()
         {
             Ui.Run(delegate
             {
@@ -212,7 +212,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B8_CloseAndCloseAll()
+        public void CloseAndCloseAll()
         {
             Ui.Run(delegate
             {
@@ -235,7 +235,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B9_CopyPagesAndAreaCutPaste()
+        public void CopyPagesAndAreaCutPaste()
         {
             Ui.Run(delegate
             {
@@ -267,7 +267,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B9_AreasOnAScannedDocumentKeepTheirPages()
+        public void AreasOnAScannedDocumentKeepTheirPages()
         {
             Ui.Run(delegate
             {
@@ -295,7 +295,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void B10_UndoRedoAndTheirLists()
+        public void UndoRedoAndTheirLists()
         {
             Ui.Run(delegate
             {

@@ -13,7 +13,7 @@ using Xunit;
 namespace BelsaTra.Tests
 {
     /// <summary>
-    /// The scan jobs S1-S6 through the real SolidScanService.exe: started by Scanners, or by hand
+    /// The scan jobs through the real SolidScanService.exe: started by Scanners, or by hand
     /// with this test as its client on a listening socket.
     /// </summary>
     public class ScanServiceTests
@@ -107,7 +107,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S1_ServiceConnectsToItsClientAndEndsAfterIt()
+        public void ServiceConnectsToItsClientAndEndsAfterIt()
         {
             using (Scanners scanners = new Scanners())
                 Assert.NotEmpty(scanners);
@@ -129,7 +129,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S2_GetScannersSendsABlockPerSource()
+        public void GetScannersSendsABlockPerSource()
         {
             using (Service service = new Service(ThisPid, sources: "First;Second"))
             {
@@ -143,7 +143,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S2_TwainDisabledStillReplies()
+        public void TwainDisabledStillReplies()
         {
             using (Service service = new Service(ThisPid, twain: false))
             {
@@ -154,7 +154,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S3_GetCapabilitiesSendsThem()
+        public void GetCapabilitiesSendsThem()
         {
             using (Service service = new Service(ThisPid))
             {
@@ -165,7 +165,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S3_UnknownDeviceRepliesScannerOffline()
+        public void UnknownDeviceRepliesScannerOffline()
         {
             using (Service service = new Service(ThisPid))
             {
@@ -175,7 +175,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S4_AcquireWritesAPagePerSideAndEndsOnce()
+        public void AcquireWritesAPagePerSideAndEndsOnce()
         {
             using (Service service = new Service(ThisPid))
             {
@@ -198,7 +198,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S5_SetLoggingStartsAndStopsTheLog()
+        public void SetLoggingStartsAndStopsTheLog()
         {
             Process client = StartClient();
             try
@@ -228,7 +228,7 @@ namespace BelsaTra.Tests
         }
 
         [Fact]
-        public void S6_ScannerShowsServiceValuesAndKeepsItsSettings()
+        public void ScannerShowsServiceValuesAndKeepsItsSettings()
         {
             string key = null;
             try
